@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -60,6 +61,18 @@ namespace GrappleMomentum.Tests
             Run(0.1f);
             // Ownership lost is a hard reset: the vanilla hook is cleaned up too.
             Assert.False(Hook);
+        }
+
+        [Fact]
+        public void MissingSparkPrefab_LoggedOnce_TheHookStillAttaches()
+        {
+            ZNetScene.instance.m_prefabs.Clear();
+            // The effect list is built once a process; it is dropped so that the lookup runs again.
+            typeof(GrappleController).GetField("_spark", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Attach(new Vector3(0, 8, 14));
+            Player.TeleportTo(Vector3.zero);
+            Attach(new Vector3(0, 8, 14));
+            Assert.Single(Regex.Matches(Log, "vfx_HitSparks not found"));
         }
 
         [Fact]
