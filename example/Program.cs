@@ -11,13 +11,13 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
+CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 var loader = new GameObject("BepInEx_Manager");
 Object.DontDestroyOnLoad(loader);
 var plugin = loader.AddComponent<Plugin>();
 World.Load();
 Player player = World.SpawnPlayer(Vector3.zero);
 var anchors = new List<GameObject>();
-CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 
 float F(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 Vector3 V(string[] words) => new Vector3(F(words[1]), F(words[2]), F(words[3]));
