@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using BepInEx;
 using GrappleMomentum;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -35,7 +34,7 @@ while ((line = Console.ReadLine()) != null)
         {
             case "set":
                 string[] key = w[1].Split('.', 2);
-                ((BaseUnityPlugin)plugin).Config.Find(key[0], key[1]).SetText(w[2]);
+                plugin.Config.Find(key[0], key[1]).SetText(w[2]);
                 break;
             case "look": player.m_lookDir = V(w).normalized; break;
             case "hold": ZInput.Hold(w[1]); break;

@@ -298,11 +298,12 @@ namespace UnityEngine
     {
         public static Vector3 gravity = new Vector3(0, -9.81f, 0);
 
+        // Rays, sweeps and push-outs create and destroy nothing, so the lists are read in place.
         internal static IEnumerable<Collider> Colliders()
         {
-            foreach (GameObject go in GameObject.s_objects.ToArray())
+            foreach (GameObject go in GameObject.s_objects)
                 if (go && go.activeSelf)
-                    foreach (Component component in go.m_components.ToArray())
+                    foreach (Component component in go.m_components)
                         if (component is Collider collider) yield return collider;
         }
 
