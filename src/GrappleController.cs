@@ -230,7 +230,7 @@ namespace GrappleMomentum
             if (previous != next && Plugin.Cached.Debug && !Tracing && Time.unscaledTime >= _nextLogTime)
             {
                 _nextLogTime = Time.unscaledTime + 0.25f;
-                Plugin.TransitionLog("[GrappleMomentum] " + previous + " -> " + next + " (" + reason + ")");
+                Plugin.LogInfo("[GrappleMomentum] " + previous + " -> " + next + " (" + reason + ")");
             }
         }
 
@@ -334,7 +334,7 @@ namespace GrappleMomentum
                 if (!prefab)
                 {
                     if (!_sparkMissingLogged)
-                        Plugin.TransitionLog("[GrappleMomentum] vfx_HitSparks not found; tip colour only.");
+                        Plugin.LogInfo("[GrappleMomentum] vfx_HitSparks not found; tip colour only.");
                     _sparkMissingLogged = true; return;
                 }
                 _spark = new EffectList
@@ -660,7 +660,7 @@ namespace GrappleMomentum
         private static void Trace(string message)
         {
             if (!Tracing) return;
-            Plugin.TransitionLog("[GrappleMomentum] trace +" + (Time.fixedTime - _attachedAt).ToString("0.00") +
+            Plugin.LogInfo("[GrappleMomentum] trace +" + (Time.fixedTime - _attachedAt).ToString("0.00") +
                 " s " + message);
         }
 
@@ -724,7 +724,7 @@ namespace GrappleMomentum
                 if (jumpPressed && _lastJumpTraceFrame != Time.frameCount)
                 {
                     _lastJumpTraceFrame = Time.frameCount;
-                    if (Plugin.Cached.Debug) Plugin.TransitionLog("[GrappleMomentum] trace jump pressed with no hook to jump from (" +
+                    if (Plugin.Cached.Debug) Plugin.LogInfo("[GrappleMomentum] trace jump pressed with no hook to jump from (" +
                         _state + ", last attach " + (Time.fixedTime - _attachedAt).ToString("0.00") + " s ago)");
                 }
                 return;

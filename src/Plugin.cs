@@ -141,7 +141,7 @@ public sealed class Plugin : BaseUnityPlugin
     /// This only logs. Unlike Fault, it leaves Operational set.
     /// </summary>
     internal static void NumericFault() { _log?.LogError("[GrappleMomentum] Non-finite velocity detected: no velocity written; state reset."); }
-    internal static void TransitionLog(string message) { _log?.LogInfo(message); }
+    internal static void LogInfo(string message) { _log?.LogInfo(message); }
 
     /// <summary>
     /// A snapshot of the config values after range checks, read through Cached.
