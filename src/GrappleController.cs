@@ -157,7 +157,7 @@ namespace GrappleMomentum
             => !used && (grounded || (groundedAtAttach && pressedAt <= deadline));
 
         private static bool Owns(Player player)
-            => player ? player.m_nview && player.m_nview.IsValid() && player.m_nview.IsOwner() && player.m_body : false;
+            => player && player.m_nview && player.m_nview.IsValid() && player.m_nview.IsOwner() && player.m_body;
 
         private static bool Supported(GrapplingPoint hook, Player player)
             => hook && hook.m_character == player && hook.m_nview && hook.m_nview.IsValid() &&
