@@ -653,7 +653,7 @@ namespace GrappleMomentum
         }
 
         private static string Fmt(Vector3 v)
-            => "(h " + Length(new Vector3(v.x, 0, v.z)).ToString("0.0") + ", y " + v.y.ToString("0.0") + ")";
+            => "(h " + HorizontalSpeed(v).ToString("0.0") + ", y " + v.y.ToString("0.0") + ")";
 
         private static bool Tracing => Plugin.Cached.Debug && _traceUntil > 0 && Time.fixedTime <= _traceUntil;
 
