@@ -894,8 +894,8 @@ namespace GrappleMomentum
                 var texture = new Texture2D(16, 16, TextureFormat.RGBA32, false)
                 { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
                 const float size = 16, radius = size / 2;
-                for (int row = 0; row < 16; row++)
-                    for (int col = 0; col < 16; col++)
+                for (int row = 0; row < size; row++)
+                    for (int col = 0; col < size; col++)
                     {
                         float dx = col + 0.5f - radius, dy = row + 0.5f - radius;
                         // Alpha is the radius minus the distance to the pixel centre, clamped to
